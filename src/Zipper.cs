@@ -46,13 +46,17 @@ namespace PRITAVIK.Gadgets.XWeatherZipper
 
         static List<Zipper.ZipEntry> FetchFiles(string args)
         {
+            return FetchFiles(args.Trim().Split(new char[] { ',' }));
+        }
+
+        static List<Zipper.ZipEntry> FetchFiles(string[] arr)
+        {
             List<Zipper.ZipEntry> files = new List<Zipper.ZipEntry>();
 
-            string[] arr = args.Trim().Split(new char[] { ',' });
             int i = 0, count = arr.Length;
             for (; i < count; i++)
             {
-                string item = arr[i].Trim();
+                string item = Path.GetFullPath(arr[i].Trim());
                 // Only top-level items set root, from their own folder, so entries found by
                 // recursion keep paths relative to the folder of the item that was listed.
                 if (deep == 0) root = Path.GetDirectoryName(item).ToLower();
@@ -62,10 +66,9 @@ namespace PRITAVIK.Gadgets.XWeatherZipper
                 else if (Directory.Exists(item))
                 {
                     deep++;
-                    // Directory contents are fed back through the same comma-joined parsing, so a
-                    // path containing a comma is split into two items.
-                    files.AddRange(FetchFiles(String.Join(",", Directory.GetFiles(item))));
-                    files.AddRange(FetchFiles(String.Join(",", Directory.GetDirectories(item))));
+                    files.AddRange(FetchFiles(Directory.GetFiles(item)));
+                    files.AddRange(FetchFiles(Directory.GetDirectories(item)));
+                    deep--;
                 }
             }
 

@@ -29,6 +29,12 @@ public class ZipperTests : IDisposable
         return path;
     }
 
+    static string[] Entries(string zip)
+    {
+        using var archive = ZipFile.OpenRead(zip);
+        return archive.Entries.Select(e => e.FullName).Where(n => n != "[Content_Types].xml").Order().ToArray();
+    }
+
     [Fact]
     public void CompressThenExtractRestoresFolder()
     {
@@ -65,6 +71,20 @@ public class ZipperTests : IDisposable
 
         Assert.Equal("new", File.ReadAllText(Path.Combine(outDir, "a.txt")));
         Assert.Equal("kept", File.ReadAllText(Path.Combine(outDir, "b.txt")));
+    }
+
+    [Fact]
+    public void CompressStoresListedItemsRelativeToTheirFolders()
+    {
+        Make("data/top.txt", "t");
+        Make("data/in/x,y.txt", "c");
+        string f = Make("other/f.txt", "f");
+
+        Run(Path.Combine(dir, "data"), "-c", "../bare.zip", "top.txt");
+        Run(dir, "-c", "mixed.zip", Path.Combine(dir, "data/in") + "," + f);
+
+        Assert.Equal(new[] { "top.txt" }, Entries(Path.Combine(dir, "bare.zip")));
+        Assert.Equal(new[] { "f.txt", "in/x,y.txt" }, Entries(Path.Combine(dir, "mixed.zip")));
     }
 
     [Fact]
