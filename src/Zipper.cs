@@ -59,10 +59,10 @@ namespace PRITAVIK.Gadgets.XWeatherZipper
                 string item = Path.GetFullPath(arr[i].Trim());
                 // Only top-level items set root, from their own folder, so entries found by
                 // recursion keep paths relative to the folder of the item that was listed.
-                if (deep == 0) root = Path.GetDirectoryName(item).ToLower();
+                if (deep == 0) root = Path.GetDirectoryName(item);
                 if (File.Exists(item))
                     files.Add(new Zipper.ZipEntry { FullName = item, 
-                        EntryPath = item.ToLower().Replace(root, ".") });
+                        EntryPath = item.Replace(root, ".") });
                 else if (Directory.Exists(item))
                 {
                     deep++;
@@ -94,7 +94,7 @@ namespace PRITAVIK.Gadgets.XWeatherZipper
                 {
                     string entryPath = file.EntryPath;
                     Console.WriteLine(entryPath);
-                    Uri partUri = PackUriHelper.CreatePartUri(new Uri(entryPath, UriKind.Relative));
+                    Uri partUri = PackUriHelper.CreatePartUri(new Uri(entryPath.Replace("%", "%25").Replace("#", "%23").Replace("?", "%3F"), UriKind.Relative));
                     Console.WriteLine(partUri.ToString());
                     // An existing part with the same URI is replaced, since the package is opened
                     // with OpenOrCreate and CreatePart fails on a duplicate.
@@ -116,7 +116,7 @@ namespace PRITAVIK.Gadgets.XWeatherZipper
             // "out2" when the base is "out".
             if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 basePath += Path.DirectorySeparatorChar;
-            using (Package package = Package.Open(zipFile, FileMode.Open))
+            using (Package package = Package.Open(zipFile, FileMode.Open, FileAccess.Read))
             {
                 foreach (PackagePart part in package.GetParts()) 
                 {

@@ -40,6 +40,7 @@ public class ZipperTests : IDisposable
     {
         Make("data/sub/small.txt", "hello");
         Make("data/empty.txt", "");
+        Make("data/why? #1 %20.txt", "q");
         string big = Make("data/big.txt", new string('x', 3000) + new string('y', 3000));
         string zip = Path.Combine(dir, "o.zip"), outDir = Path.Combine(dir, "out");
 
@@ -49,6 +50,7 @@ public class ZipperTests : IDisposable
         Assert.Equal((0, ""), (code, err));
         Assert.Equal("hello", File.ReadAllText(Path.Combine(outDir, "data/sub/small.txt")));
         Assert.Equal("", File.ReadAllText(Path.Combine(outDir, "data/empty.txt")));
+        Assert.Equal("q", File.ReadAllText(Path.Combine(outDir, "data/why? #1 %20.txt")));
         Assert.Equal(File.ReadAllBytes(big), File.ReadAllBytes(Path.Combine(outDir, "data/big.txt")));
     }
 
