@@ -151,11 +151,9 @@ namespace PRITAVIK.Gadgets.XWeatherZipper
             byte[] buffer = new byte[bufferSize];
             int bytesRead = 0;
 
-            long bytesWritten = 0;
             while ((bytesRead = inputStream.Read(buffer, 0, buffer.Length)) != 0)
             {
                 outputStream.Write(buffer, 0, bytesRead);
-                bytesWritten += bufferSize;
             }
         }
     }
